@@ -89,7 +89,7 @@ namespace Talvenix.Agent
             }
             string name = Param(disposition ?? "", "filename") ?? Param(type, "name");
             if (string.IsNullOrEmpty(name)) return;
-            into.Add(new MailAttachment { Name = DecodeWords(name), Data = Decode(body, cte) });
+            into.Add(new MailAttachment { Name = name, Data = Decode(body, cte) });
         }
 
         /// <summary>Частини multipart між рядками «--boundary»; «--boundary--» закриває список.</summary>
@@ -119,7 +119,7 @@ namespace Talvenix.Agent
             string enc = (cte ?? "").Trim().ToLowerInvariant();
             if (enc == "base64")
             {
-                string b64 = Regex.Replace(body, @"[^A-Za-z0-9+/]", "");
+                string b64 = Regex.Replace(body, @"[^A-Za-z0-9+/=]", "");
                 // Обірваний хвіст (не кратний 4) відкидається замість винятку.
                 return Convert.FromBase64String(b64.Substring(0, b64.Length - b64.Length % 4));
             }
@@ -175,7 +175,7 @@ namespace Talvenix.Agent
                 if (ext) encoded.Add(n);
                 pieces[n] = val;
             }
-            if (pieces.Count == 0) return plain;
+            if (pieces.Count == 0) return DecodeWords(plain);
             var bytes = new List<byte>();
             foreach (var p in pieces)
                 bytes.AddRange(encoded.Contains(p.Key)
