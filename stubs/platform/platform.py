@@ -173,5 +173,6 @@ if __name__ == "__main__":
     a = argparse.ArgumentParser()
     a.add_argument("--port", type=int, default=8765)
     port = a.parse_args().port
+    server = ThreadingHTTPServer(("127.0.0.1", port), Handler)
     print("Talvenix platform stand-in on http://localhost:%d" % port, flush=True)
-    ThreadingHTTPServer(("127.0.0.1", port), Handler).serve_forever()
+    server.serve_forever()
