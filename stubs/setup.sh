@@ -48,11 +48,11 @@ commonName = supplied
 basicConstraints = CA:FALSE
 keyUsage = digitalSignature, nonRepudiation, keyEncipherment, dataEncipherment
 CNF
-  openssl req -quiet -x509 -newkey rsa:2048 -nodes -utf8 -days 3650 -keyout ca.key -out ca.pem \
-    -subj "/O=Тестовий ЦСК/CN=Тестовий ЦСК (замінник)/C=UA"
+  openssl req -x509 -newkey rsa:2048 -nodes -utf8 -days 3650 -keyout ca.key -out ca.pem \
+    -subj "/O=Тестовий ЦСК/CN=Тестовий ЦСК (замінник)/C=UA" 2>>openssl.log
   # name subject start end [p12-name]
   make_key() {
-    openssl req -quiet -new -newkey rsa:2048 -nodes -utf8 -keyout "$1.key" -out "$1.csr" -subj "$2"
+    openssl req -new -newkey rsa:2048 -nodes -utf8 -keyout "$1.key" -out "$1.csr" -subj "$2" 2>>openssl.log
     openssl ca -batch -config ca/ca.cnf -utf8 -preserveDN -notext -startdate "$3" -enddate "$4" -in "$1.csr" -out "$1.pem" 2>/dev/null
     openssl pkcs12 -export -inkey "$1.key" -in "$1.pem" -certfile ca.pem -passout "pass:$pass" -out "$1.p12"
     rm -f "$1.csr"
@@ -73,8 +73,8 @@ cd "$here"
 mkdir -p /etc/talvenix-mail
 m=/etc/talvenix-mail
 if [ ! -f $m/localhost.pem ]; then
-  openssl req -quiet -x509 -newkey rsa:2048 -nodes -days 3650 -keyout $m/mail-ca.key -out $m/mail-ca.pem -subj "/CN=Talvenix test mail CA"
-  openssl req -quiet -new -newkey rsa:2048 -nodes -keyout $m/localhost.key -out $m/localhost.csr -subj "/CN=localhost"
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout $m/mail-ca.key -out $m/mail-ca.pem -subj "/CN=Talvenix test mail CA" 2>/dev/null
+  openssl req -new -newkey rsa:2048 -nodes -keyout $m/localhost.key -out $m/localhost.csr -subj "/CN=localhost" 2>/dev/null
   printf 'subjectAltName=DNS:localhost,IP:127.0.0.1\nextendedKeyUsage=serverAuth\n' > $m/ext.cnf
   openssl x509 -req -in $m/localhost.csr -CA $m/mail-ca.pem -CAkey $m/mail-ca.key -CAcreateserial -days 3650 -extfile $m/ext.cnf -out $m/localhost.pem
   chmod 644 $m/localhost.key
