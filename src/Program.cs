@@ -45,8 +45,7 @@ namespace Talvenix.Agent
         {
             Store = store;
             this.dev = dev;
-            // Вікна й меню — лише з потоку інтерфейсу; сервер кличе гачки зі свого.
-            ui.CreateControl();
+            // Вікна й меню — лише з потоку інтерфейсу (через ui); сервер кличе гачки зі свого.
             var handle = ui.Handle;
             Server = new LocalServer { Store = store, AllowDev = dev };
             Server.Confirm = Confirm;

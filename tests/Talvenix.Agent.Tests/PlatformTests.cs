@@ -25,7 +25,6 @@ namespace Talvenix.Agent.Tests
             app.Server.Confirm = (origin, company) => Task.FromResult(true);
             var show = app.Server.ShowConfirm;
             app.Server.ShowConfirm = (c, code) => { shownCode = code; show(c, code); };
-            var submit = app.Server.OpenSubmit;
             app.Server.OpenSubmit = (c, r) => opened = r;
             app.Server.Start();
         }
