@@ -107,8 +107,8 @@ namespace Talvenix.Agent
                 var cc = c;
                 var sub = new ToolStripMenuItem((c.WorkspaceName ?? "Компанія #" + c.WorkspaceId) + " — " + LocalServer.HostOf(c.Server) +
                     (c.Pending ? " (чекає підтвердження)" : ""));
-                sub.DropDownItems.Add("Пошта для звітності…", null, (s, e) => new MailForm(Store, cc, Rebuild).Show());
-                sub.DropDownItems.Add("КЕП для звітності…", null, (s, e) => new KeysForm(Store, cc, Rebuild).Show());
+                sub.DropDownItems.Add("Пошта для звітності…", null, (s, e) => Server.OpenMail(cc));
+                sub.DropDownItems.Add("КЕП для звітності…", null, (s, e) => Server.OpenKeys(cc));
                 m.Items.Add(sub);
             }
             if (m.Items.Count > 0) m.Items.Add(new ToolStripSeparator());
