@@ -32,9 +32,9 @@ namespace Talvenix.Agent
             try { app.Server.Start(); }
             catch (SocketException)
             {
+                app.icon.Visible = false;
                 MessageBox.Show("Talvenix Агент уже працює на цьому компʼютері — його значок біля годинника.", Title,
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
-                app.icon.Visible = false;
                 return;
             }
             app.Started();
