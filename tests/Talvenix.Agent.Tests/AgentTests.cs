@@ -13,6 +13,12 @@ namespace Talvenix.Agent.Tests
         [Fact]
         public void StartedAgentAnswersHello()
         {
+            // Старт агента вимагає порт 47144 вільним, у Linux — і без TIME_WAIT від попереднього запуску.
+            Stubs.Until(() =>
+            {
+                var l = new TcpListener(IPAddress.Loopback, LocalServer.DefaultPort) { ExclusiveAddressUse = true };
+                try { l.Start(); l.Stop(); return true; } catch (SocketException) { return false; }
+            }, 90000);
             var dir = AppDomain.CurrentDomain.BaseDirectory;
             var psi = new ProcessStartInfo("mono", Path.Combine(dir, "Talvenix.Agent.exe") + " --dev") { UseShellExecute = false };
             psi.EnvironmentVariables["HOME"] = Stubs.TempDir();
