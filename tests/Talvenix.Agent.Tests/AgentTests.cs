@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Xunit;
@@ -13,12 +14,9 @@ namespace Talvenix.Agent.Tests
         [Fact]
         public void StartedAgentAnswersHello()
         {
-            // Старт агента вимагає порт 47144 вільним, у Linux — і без TIME_WAIT від попереднього запуску.
-            Stubs.Until(() =>
-            {
-                var l = new TcpListener(IPAddress.Loopback, LocalServer.DefaultPort) { ExclusiveAddressUse = true };
-                try { l.Start(); l.Stop(); return true; } catch (SocketException) { return false; }
-            }, 90000);
+            // Старт агента вимагає порт 47144 вільним, у Linux — і без TIME_WAIT від попереднього запуску;
+            // до старту до нього не підключаємося: клієнт, якому випав би той самий порт, зʼєднався б сам із собою.
+            Stubs.Until(() => States(LocalServer.DefaultPort).Length == 0, 90000);
             var dir = AppDomain.CurrentDomain.BaseDirectory;
             var psi = new ProcessStartInfo("mono", Path.Combine(dir, "Talvenix.Agent.exe") + " --dev") { UseShellExecute = false };
             psi.EnvironmentVariables["HOME"] = Stubs.TempDir();
@@ -27,12 +25,8 @@ namespace Talvenix.Agent.Tests
             {
                 try
                 {
-                    (int Status, string Body) r = (0, null);
-                    Stubs.Until(() =>
-                    {
-                        try { r = Stubs.Agent(LocalServer.DefaultPort, "GET", "/v1/hello", null); return true; }
-                        catch (Exception) { return agent.HasExited; }
-                    }, 30000);
+                    Stubs.Until(() => agent.HasExited || States(LocalServer.DefaultPort).Contains("0A"), 30000);
+                    var r = Stubs.Agent(LocalServer.DefaultPort, "GET", "/v1/hello", null);
                     Assert.Equal(200, r.Status);
                     Assert.Contains("\"app\":\"talvenix-agent\"", r.Body);
                     Assert.Contains("\"version\":\"1.1.0\"", r.Body);
@@ -40,6 +34,11 @@ namespace Talvenix.Agent.Tests
                 finally { agent.Kill(); }
             }
         }
+
+        // Стани сокетів із цим локальним портом за /proc/net/tcp ("0A" — LISTEN).
+        static string[] States(int port) => File.ReadAllLines("/proc/net/tcp").Skip(1)
+            .Select(l => l.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
+            .Where(f => f[1].EndsWith(":" + port.ToString("X4"))).Select(f => f[3]).ToArray();
 
         static LocalServer Server(out int port)
         {
