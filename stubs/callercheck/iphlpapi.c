@@ -25,16 +25,18 @@ typedef struct { uint32_t state, localAddr, localPort, remoteAddr, remotePort, o
 /* Стани Linux (include/net/tcp_states.h) → MIB_TCP_STATE Windows. */
 static const uint32_t states[] = { 0, 5, 3, 4, 6, 7, 11, 1, 8, 10, 2, 9 };
 
-/* PID процесу, що тримає сокет з цим inode: пошук посилання socket:[inode] у /proc/<pid>/fd. */
-static uint32_t owner(unsigned long inode)
+/* Рядок таблиці з inode його сокета, за яким шукається власник. */
+typedef struct { row_t row; unsigned long inode; } entry_t;
+
+/* PID власників: один обхід посилань socket:[inode] у /proc/<pid>/fd; перший знайдений процес — власник. */
+static void owners(entry_t *e, size_t count)
 {
-    char want[64], path[600], link[64];
+    char path[600], link[64];
     DIR *proc = opendir("/proc");
     struct dirent *p, *f;
-    uint32_t pid = 0;
-    if (!proc) return 0;
-    snprintf(want, sizeof want, "socket:[%lu]", inode);
-    while (!pid && (p = readdir(proc))) {
+    unsigned long inode;
+    if (!proc) return;
+    while ((p = readdir(proc))) {
         if (p->d_name[0] < '0' || p->d_name[0] > '9') continue;
         snprintf(path, sizeof path, "/proc/%s/fd", p->d_name);
         DIR *fds = opendir(path);
@@ -44,12 +46,13 @@ static uint32_t owner(unsigned long inode)
             ssize_t n = readlink(path, link, sizeof link - 1);
             if (n <= 0) continue;
             link[n] = 0;
-            if (!strcmp(link, want)) { pid = (uint32_t)atol(p->d_name); break; }
+            if (sscanf(link, "socket:[%lu]", &inode) != 1 || !inode) continue;
+            for (size_t i = 0; i < count; i++)
+                if (e[i].inode == inode && !e[i].row.owningPid) e[i].row.owningPid = (uint32_t)atol(p->d_name);
         }
         closedir(fds);
     }
     closedir(proc);
-    return pid;
 }
 
 uint32_t GetExtendedTcpTable(void *table, uint32_t *size, int order, uint32_t af, int cls, uint32_t reserved)
@@ -59,7 +62,7 @@ uint32_t GetExtendedTcpTable(void *table, uint32_t *size, int order, uint32_t af
     if (af != AF_INET_WIN || cls != TCP_TABLE_OWNER_PID_CONNECTIONS) return ERROR_NOT_SUPPORTED;
     FILE *f = fopen("/proc/net/tcp", "r");
     if (!f) return ERROR_NOT_SUPPORTED;
-    row_t *rows = NULL;
+    entry_t *rows = NULL;
     size_t count = 0, cap = 0;
     char line[512];
     if (!fgets(line, sizeof line, f)) line[0] = 0; /* рядок заголовка */
@@ -70,19 +73,20 @@ uint32_t GetExtendedTcpTable(void *table, uint32_t *size, int order, uint32_t af
         if (st == 10) continue; /* LISTEN — не зʼєднання */
         if (count == cap) {
             cap = cap ? cap * 2 : 64;
-            row_t *more = realloc(rows, cap * sizeof *rows);
+            entry_t *more = realloc(rows, cap * sizeof *rows);
             if (!more) { free(rows); fclose(f); return ERROR_NOT_SUPPORTED; }
             rows = more;
         }
         /* Адреси в /proc — уже в порядку мережі, порти — у порядку хоста; Windows дає обидва мережевими. */
-        row_t r = { st < 12 ? states[st] : 0, la, htons((uint16_t)lp), ra, htons((uint16_t)rp), inode ? owner(inode) : 0 };
+        entry_t r = { { st < 12 ? states[st] : 0, la, htons((uint16_t)lp), ra, htons((uint16_t)rp), 0 }, inode };
         rows[count++] = r;
     }
     fclose(f);
     uint32_t need = (uint32_t)(4 + count * sizeof(row_t));
     if (!table || *size < need) { *size = need; free(rows); return ERROR_INSUFFICIENT_BUFFER; }
+    owners(rows, count);
     *(uint32_t *)table = (uint32_t)count;
-    if (count) memcpy((char *)table + 4, rows, count * sizeof(row_t));
+    for (size_t i = 0; i < count; i++) memcpy((char *)table + 4 + i * sizeof(row_t), &rows[i].row, sizeof(row_t));
     *size = need;
     free(rows);
     return NO_ERROR;
