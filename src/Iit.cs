@@ -230,17 +230,15 @@ namespace Talvenix.Agent
             /// </summary>
             public byte[] Protect(byte[] data, string fileName, string tin, string email, byte[] cert)
             {
-                byte[] signed = null;
-                foreach (var role in SignOrder)
-                    foreach (var k in keys.Where(x => x.Key == role))
-                    {
-                        try { signed = k.Value.Sign(data, signed); }
-                        catch (BridgeException e) { throw new KepException("sign", e.Message, e.Code); }
-                    }
-                var enc = keys.Where(x => x.Key == "seal").Concat(keys.Where(x => x.Key == "director")).Select(x => x.Value).FirstOrDefault();
-                if (signed == null || enc == null) throw new KepException("sign", "Для підпису й шифрування потрібен ключ печатки чи керівника.");
-                byte[] crypt;
-                try { crypt = enc.Envelop(Block("UA1_SIGN", signed), cert); }
+                byte[] signed = null, crypt;
+                try
+                {
+                    foreach (var role in SignOrder)
+                        foreach (var k in keys.Where(x => x.Key == role)) signed = k.Value.Sign(data, signed);
+                    var enc = keys.Where(x => x.Key == "seal").Concat(keys.Where(x => x.Key == "director")).Select(x => x.Value).FirstOrDefault();
+                    if (signed == null || enc == null) throw new KepException("sign", "Для підпису й шифрування потрібен ключ печатки чи керівника.");
+                    crypt = enc.Envelop(Block("UA1_SIGN", signed), cert);
+                }
                 catch (BridgeException e) { throw new KepException("sign", e.Message, e.Code); }
                 var header = "FILENAME=" + fileName + "\r\nEDRPOU=" + tin + "\r\nRCV_EMAIL=" + email + "\r\n";
                 return Block("TRANSPORTABLE", Encoding.GetEncoding(1251).GetBytes(header)).Concat(Block("UA1_CRYPT", crypt)).ToArray();
@@ -279,19 +277,18 @@ namespace Talvenix.Agent
                     else if (tag == "UA1_CRYPT")
                     {
                         if (key == null) key = Open(rk, out isHeld);
-                        try { data = key.Decrypt(body); }
-                        catch (BridgeException e) { throw new KepException("format", e.Message, e.Code); }
+                        data = key.Decrypt(body);
                         r.Decrypted = true;
                     }
                     else
                     {
-                        List<CertInfo> signers;
-                        try { signers = Signed.Verify(body, out data); }
-                        catch (BridgeException e) { throw new KepException("format", e.Message, e.Code); }
+                        var signers = Signed.Verify(body, out data);
                         if (signers.Any(s => Recipient.All.Any(x => x.ReceiptSigner == s.Edrpou))) r.FromAuthority = true;
                     }
                 }
             }
+            // Розшифрування й перевірка підпису: дані не для цього ключа або не читаються.
+            catch (BridgeException e) { throw new KepException("format", e.Message, e.Code); }
             finally { if (key != null && !isHeld) key.Dispose(); }
             r.Data = data;
             return r;

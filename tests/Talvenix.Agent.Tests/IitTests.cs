@@ -51,7 +51,7 @@ namespace Talvenix.Agent.Tests
             Assert.Contains("FILENAME=F.XML\r\nEDRPOU=12345678\r\nRCV_EMAIL=buh@romashka.test\r\n", header);
 
             // Одержувач (ключ шлюзу-замінника) знімає все; підписи компанії — не підпис шлюзу.
-            var r = Iit.Unprotect(p, new Iit.RoleKey { Role = "seal", Key = Stubs.Key("dps"), Password = Stubs.Password, Scope = "dps" });
+            var r = Iit.Unprotect(p, Stubs.RoleKey("seal", "dps", "dps"));
             Assert.True(r.Decrypted);
             Assert.False(r.FromAuthority);
             Assert.Equal(data, r.Data);

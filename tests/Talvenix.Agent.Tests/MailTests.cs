@@ -101,7 +101,7 @@ namespace Talvenix.Agent.Tests
             var got = MimeParse.Parse(raw).Attachments.Single();
             Assert.Equal(file, got.Name);
             Assert.Equal(p, got.Data);
-            var opened = Iit.Unprotect(got.Data, new Iit.RoleKey { Role = "seal", Key = Stubs.Key("dps"), Password = Stubs.Password, Scope = "dps" });
+            var opened = Iit.Unprotect(got.Data, Stubs.RoleKey("seal", "dps", "dps"));
             Assert.Equal(data, opened.Data);
         }
     }
