@@ -21,12 +21,13 @@ namespace Talvenix.Agent
             Func<int> u32 = () => { if (p + 4 > data.Length) throw new FormatException(); var v = ((data[p] << 24) | (data[p + 1] << 16) | (data[p + 2] << 8) | data[p + 3]); p += 4; return v; };
             Func<int> u16 = () => { if (p + 2 > data.Length) throw new FormatException(); var v = (data[p] << 8) | data[p + 1]; p += 2; return v; };
             Action<int> skip = (n) => { if (n < 0 || p + n > data.Length) throw new FormatException(); p += n; };
-            // A certificate is a u16-length type string, which is skipped, then a u32-length DER
-            // body. Zero or negative lengths are rejected.
-            Func<byte[]> blob = () => { skip(u16()); var n = u32(); if (n <= 0 || p + n > data.Length) throw new FormatException(); var b = new byte[n]; Buffer.BlockCopy(data, p, b, 0, n); p += n; return b; };
+            // A certificate is a u16-length type string (version 2 only), which is skipped, then a
+            // u32-length DER body. Zero or negative lengths are rejected.
+            var version = 0;
+            Func<byte[]> blob = () => { if (version == 2) skip(u16()); var n = u32(); if (n <= 0 || p + n > data.Length) throw new FormatException(); var b = new byte[n]; Buffer.BlockCopy(data, p, b, 0, n); p += n; return b; };
             try
             {
-                var version = u32();
+                version = u32();
                 if (version != 1 && version != 2) return certificates;
                 var count = u32();
                 // The caps of 64 entries and 16 chain certificates limit the work a bogus count

@@ -156,7 +156,7 @@ namespace Talvenix.Agent
             tcp.ReceiveTimeout = timeoutMs;
             tcp.SendTimeout = timeoutMs;
             var c = new LineConn(tcp, host);
-            if (ssl) c.StartTls();
+            if (ssl) try { c.StartTls(); } catch { c.Dispose(); throw; }
             return c;
         }
 

@@ -135,7 +135,7 @@ namespace Talvenix.Agent
             long? declared = res.Content.Headers.ContentLength;
             // The limit is 20 × 1024 × 1024 = 20,971,520 bytes. A missing or understated
             // Content-Length is caught by the length check after reading.
-            if (declared.HasValue && declared.Value > MaxFile) throw new PlatformException(413, "Завеликий файл звіту");
+            if (declared.HasValue && declared.Value > MaxFile) { res.Dispose(); throw new PlatformException(413, "Завеликий файл звіту"); }
             byte[] data = await res.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
             if (data.Length > MaxFile) throw new PlatformException(413, "Завеликий файл звіту");
             ContentDispositionHeaderValue cd = res.Content.Headers.ContentDisposition;

@@ -43,6 +43,9 @@ namespace Talvenix.Agent {
 
           // Only messages from the senders' own addresses keep their attachments.
           string from = (mail.From ?? "").ToLowerInvariant();
+          // Only the address in the last <...> counts, not a display name before it.
+          int lt = from.LastIndexOf('<');
+          if (lt >= 0) from = from.Substring(lt + 1);
           // The sender must end the domain, followed by '>', whitespace, a quote, a comma or the
           // end, so a longer domain that merely starts with it does not match.
           if (!Senders.Any(d => System.Text.RegularExpressions.Regex.IsMatch(from, "@(?:[\\w-]+\\.)*" + System.Text.RegularExpressions.Regex.Escape(d) + "(?=>|\\s|\"|,|$)")))

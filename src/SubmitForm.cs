@@ -450,11 +450,10 @@ namespace Talvenix.Agent {
               doc.Sent = true;
               string journal = null;
               try {
-                // Only PlatformException is absorbed here. Any other exception ends the batch in
-                // the same way as a signing or mail failure, even though this document's mail has
-                // already gone.
+                // Any failure is absorbed here: this document's mail has already gone, so the batch
+                // goes on.
                 Platform.ReportSent(conn.Server, conn.Token, request.ModelName, doc.Id, doc.Resp.FileName, doc.Head.Code, mail.Address, to.Address).GetAwaiter().GetResult();
-              } catch (PlatformException e) {
+              } catch (Exception e) {
                 // Лист уже пішов — помилку журналу лише показуємо в рядку.
                 journal = e.Message;
                 logErrors++;

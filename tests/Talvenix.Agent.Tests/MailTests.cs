@@ -35,12 +35,14 @@ namespace Talvenix.Agent.Tests
             var seen = new HashSet<string>(Fetch(new HashSet<string>()).Select(m => m.Id));
             Stubs.Gateway(file + " --number 2");
             Stubs.Gateway(file + " --sender cabinet@tax.gov.ua.example.com");
+            Stubs.Gateway(file + " --sender \"\\\"cabinet@tax.gov.ua\\\" <cabinet@example.com>\"");
             List<FetchedMail> mails = null;
-            Stubs.Until(() => (mails = Fetch(seen)).Count == 2);
+            Stubs.Until(() => (mails = Fetch(seen)).Count == 3);
 
-            var alien = mails.Single(m => m.From.Contains("example.com"));
-            Assert.Empty(alien.Attachments);
-            var mail = mails.Single(m => m != alien);
+            var aliens = mails.Where(m => m.From.Contains("example.com")).ToList();
+            Assert.Equal(2, aliens.Count);
+            Assert.All(aliens, m => Assert.Empty(m.Attachments));
+            var mail = mails.Single(m => !aliens.Contains(m));
             var at = mail.Attachments.Single();
             Assert.Equal(file.Replace(".XML", ".KV2"), at.Name);
 
