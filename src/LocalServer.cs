@@ -16,7 +16,7 @@ namespace Talvenix.Agent
     public class LocalServer
     {
         public const int DefaultPort = 47144;
-        public int Port = 47144;
+        public int Port = DefaultPort;
         /// Тихий період після скасування підключення
         public int CancelCooldownMs = 30000;
         /// Перевірка стану бібліотеки ІІТ. За замовчуванням — реальна; тести підставляють заглушку,
@@ -480,7 +480,7 @@ namespace Talvenix.Agent
                 List<long> ids = p != null && p.ContainsKey("ids") ? Json.Longs(p, "ids") : new List<long> { Json.Long(p, "id") };
                 if (modelName == null || !SubmitRequest.ModelRe.IsMatch(modelName) || ids == null || ids.Count == 0 || ids.Any(x => x <= 0)) { status = 400; body = Err("Потрібні modelName і id документа"); return; }
                 // The limit is 50 ids, with no duplicates. For example, [5,5] is rejected.
-                if (ids.Count > 50 || ids.Distinct().Count() != ids.Count) { status = 400; body = Err("Не більше " + 50 + " різних документів за раз"); return; }
+                if (ids.Count > SubmitRequest.MaxBatch || ids.Distinct().Count() != ids.Count) { status = 400; body = Err("Не більше " + SubmitRequest.MaxBatch + " різних документів за раз"); return; }
                 bool package = Json.Bool(p, "package");
                 if (package && ids.Count > 1) { status = 400; body = Err("Пакет з додатками — лише по одному документу"); return; }
                 // Checks run in the order mail, keys, library, so the client sees only the first
