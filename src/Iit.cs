@@ -18,7 +18,7 @@ namespace Talvenix.Agent
     {
         /// <summary>Порядок накладання підписів: бухгалтер, керівник, печатка.</summary>
         public static readonly string[] SignOrder = { "accountant", "director", "seal" };
-        const int HoldHours = 8;
+        public const int HoldHours = 8;
 
         public class RoleKey
         {

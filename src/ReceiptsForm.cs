@@ -25,7 +25,7 @@ namespace Talvenix.Agent
         private readonly CheckBox remember = new CheckBox
         {
             AutoSize = true,
-            Text = "Запамʼятати ключ до блокування Windows (не довше " + 8 + " год)",
+            Text = "Запамʼятати ключ до блокування Windows (не довше " + Iit.HoldHours + " год)",
         };
         private readonly CheckBox again = new CheckBox { AutoSize = true, Text = "Перечитати й уже оброблені листи (за 60 днів)" };
         private readonly CheckBox markRead = new CheckBox { AutoSize = true, Text = "Позначати оброблені листи ДПС і Держстату прочитаними" };

@@ -28,7 +28,7 @@ namespace Talvenix.Agent {
     readonly List<KeyRow> rows = new List<KeyRow>();
     readonly CheckBox remember = new CheckBox {
       AutoSize = true, Margin = new Padding(0, 6, 0, 0),
-      Text = "Запамʼятати ключі до блокування Windows (не довше " + 8 + " год) — далі без паролів" };
+      Text = "Запамʼятати ключі до блокування Windows (не довше " + Iit.HoldHours + " год) — далі без паролів" };
     List<Doc1> docs;        // файли всіх вибраних записів
     string payerTin;        // платник з файлів — КЕП мають належати йому
     Recipient recipient = Recipient.Dps; // адресат усіх документів
