@@ -29,18 +29,18 @@ namespace Talvenix.Agent {
     readonly CheckBox remember = new CheckBox {
       AutoSize = true, Margin = new Padding(0, 6, 0, 0),
       Text = "Запамʼятати ключі до блокування Windows (не довше " + Iit.HoldHours + " год) — далі без паролів" };
-    List<Doc1> docs;        // файли всіх вибраних записів
+    List<Doc> docs;         // файли всіх вибраних записів
     string payerTin;        // платник з файлів — КЕП мають належати йому
     Recipient recipient = Recipient.Dps; // адресат усіх документів
     bool done, busy, filling;
 
-    class File1 {
+    class DocFile {
       public Platform.FileResponse Resp;
       public ReportHead Head;
     }
-    class Doc1 {
+    class Doc {
       public long Id;
-      public List<File1> Files = new List<File1>();
+      public List<DocFile> Files = new List<DocFile>();
       public string Error;        // помилка завантаження — рядок не підписується, але рахується
       public string Alien;        // файл іншого платника
       public string Note;         // стан «✓ надіслано» / «✗ причина» поки триває надсилання
@@ -85,7 +85,7 @@ namespace Talvenix.Agent {
         // While filling is set, code can check or uncheck rows itself, including locked ones,
         // without the revert below.
         if (filling) return;
-        Doc1 d = list.Items[e.Index].Tag as Doc1;
+        Doc d = list.Items[e.Index].Tag as Doc;
         if (busy || done || d == null || d.Locked) e.NewValue = e.CurrentValue; // готове й надіслане не знімають
       };
       list.ItemChecked += delegate { if (!filling) Ready(); };
@@ -134,9 +134,9 @@ namespace Talvenix.Agent {
       List<long> ids = request.Ids;
       string host = LocalServer.HostOf(conn.Server);
       Task.Run(async delegate {
-        List<Doc1> result = new List<Doc1>();
+        List<Doc> result = new List<Doc>();
         for (int k = 0; k < ids.Count; k++) {
-          Doc1 doc = new Doc1 { Id = ids[k] };
+          Doc doc = new Doc { Id = ids[k] };
           result.Add(doc);
           int number = k + 1;
           if (ids.Count > 1) Ui(delegate { info.Text = "Отримуємо файли документів з " + host + "… " + number + " з " + ids.Count; });
@@ -149,16 +149,16 @@ namespace Talvenix.Agent {
               if (names.Count == 0 || names.Count > 20)
                 throw new PlatformException(400, "Незрозумілий склад пакета");
               for (int i = 0; i < names.Count; i++) {
-                File1 f = new File1();
+                DocFile f = new DocFile();
                 f.Resp = await Platform.ReportFile(conn.Server, conn.Token, request.ModelName, doc.Id, i).ConfigureAwait(false);
                 doc.Files.Add(f);
               }
             } else {
-              File1 f = new File1();
+              DocFile f = new DocFile();
               f.Resp = await Platform.ReportFile(conn.Server, conn.Token, request.ModelName, doc.Id, null).ConfigureAwait(false);
               doc.Files.Add(f);
             }
-            foreach (File1 f in doc.Files) {
+            foreach (DocFile f in doc.Files) {
               // The name must be 1 to 64 letters, digits, underscores, dots or dashes. It becomes
               // the mail subject and the attachment name.
               if (string.IsNullOrEmpty(f.Resp.FileName) || !System.Text.RegularExpressions.Regex.IsMatch(f.Resp.FileName, @"^[\w.-]{1,64}$"))
@@ -175,7 +175,7 @@ namespace Talvenix.Agent {
           }
         }
         return result;
-      }).ContinueWith(delegate(Task<List<Doc1>> t) {
+      }).ContinueWith(delegate(Task<List<Doc>> t) {
         Ui(delegate {
           if (t.IsFaulted) {
             // Task faults wrap the cause in an AggregateException.
@@ -201,23 +201,23 @@ namespace Talvenix.Agent {
         .Select(delegate(IGrouping<string, string> g) { return g.Key; }).FirstOrDefault();
     }
 
-    bool DefaultChecked(Doc1 d) {  // галочка ставиться готовому до відправки і ще не відправленому; інше — на вибір
+    bool DefaultChecked(Doc d) {  // галочка ставиться готовому до відправки і ще не відправленому; інше — на вибір
       // Locked is checked first. Without a load error Files is non-empty, so d.Resp is not null.
-      return !d.Locked && d.Files.All(delegate(File1 f) { return f.Resp.Problems == 0; }) && !Repeat.Contains(d.Resp.State);
+      return !d.Locked && d.Files.All(delegate(DocFile f) { return f.Resp.Problems == 0; }) && !Repeat.Contains(d.Resp.State);
     }
 
-    string StateText(Doc1 d) {
+    string StateText(Doc d) {
       if (d.Note != null) return d.Note;
       if (d.Error != null) return "✗ " + d.Error;
       if (d.Alien != null) return "✗ " + d.Alien + " — не підписуємо";
-      int problems = d.Files.Sum(delegate(File1 f) { return f.Resp.Problems; });
+      int problems = d.Files.Sum(delegate(DocFile f) { return f.Resp.Problems; });
       if (problems > 0) return "помилки за схемою: " + problems;
       string state;
       if (d.Resp.State != null && StateNames.TryGetValue(d.Resp.State, out state)) return state;
       return "готово до відправки";
     }
 
-    void Row(Doc1 d) {
+    void Row(Doc d) {
       ReportHead h = d.Head;
       ListViewItem it = d.Item;
       it.SubItems[0].Text = h == null ? "Документ #" + d.Id : h.ShortName() + (h.Number != null ? " № " + h.Number : "");
@@ -234,28 +234,28 @@ namespace Talvenix.Agent {
       MailSettings mail = store.GetMail(conn.Server, conn.WorkspaceId);
       // Documents that failed to load have no Head, so they are left out of everything that reads
       // it.
-      List<Doc1> ok = docs.Where(delegate(Doc1 d) { return d.Error == null; }).ToList();
+      List<Doc> ok = docs.Where(delegate(Doc d) { return d.Error == null; }).ToList();
       // Платник пачки — той, чиї КЕП є у сховищі; між ними обирає більшість.
-      payerTin = MostCommon(ok.Select(delegate(Doc1 d) { return d.Head.Tin; }).Where(delegate(string t) {
+      payerTin = MostCommon(ok.Select(delegate(Doc d) { return d.Head.Tin; }).Where(delegate(string t) {
                    return keys.Any(delegate(KepKey k) { return k.Edrpou == t || k.Drfo == t; }); }))
-              ?? MostCommon(ok.Select(delegate(Doc1 d) { return d.Head.Tin; }));
-      foreach (Doc1 d in ok) {
+              ?? MostCommon(ok.Select(delegate(Doc d) { return d.Head.Tin; }));
+      foreach (Doc d in ok) {
         // A file with an empty TIN also counts as another payer's.
-        List<File1> alien = d.Files.Where(delegate(File1 f) { return string.IsNullOrEmpty(f.Head.Tin) || f.Head.Tin != payerTin; }).ToList();
+        List<DocFile> alien = d.Files.Where(delegate(DocFile f) { return string.IsNullOrEmpty(f.Head.Tin) || f.Head.Tin != payerTin; }).ToList();
         if (alien.Count > 0) d.Alien = (request.Package ? "у пакеті файл іншого платника: " : "інший платник: ")
-          + string.Join(", ", alien.Select(delegate(File1 f) { return (request.Package ? f.Resp.FileName + " " : "") + "(" + (f.Head.Tin ?? "—") + ")"; }));
+          + string.Join(", ", alien.Select(delegate(DocFile f) { return (request.Package ? f.Resp.FileName + " " : "") + "(" + (f.Head.Tin ?? "—") + ")"; }));
       }
       // The recipient comes from the first loaded document, even if it belongs to another payer.
       if (ok.Count > 0) recipient = Recipient.For(ok[0].Head.Code); // адресат — за першим документом
-      foreach (Doc1 d in ok)
+      foreach (Doc d in ok)
         if (d.Alien == null) {
-          List<File1> alien = d.Files.Where(delegate(File1 f) { return Recipient.For(f.Head.Code) != recipient; }).ToList();
+          List<DocFile> alien = d.Files.Where(delegate(DocFile f) { return Recipient.For(f.Head.Code) != recipient; }).ToList();
           // A recipient mismatch is stored as Error, not Alien, so the next step drops the
           // document from ok.
           if (alien.Count > 0) d.Error = "інший адресат (" + Recipient.For(alien[0].Head.Code).Of + "): "
-            + string.Join(", ", alien.Select(delegate(File1 f) { return f.Resp.FileName; }));
+            + string.Join(", ", alien.Select(delegate(DocFile f) { return f.Resp.FileName; }));
         }
-      ok = ok.Where(delegate(Doc1 d) { return d.Error == null; }).ToList();
+      ok = ok.Where(delegate(Doc d) { return d.Error == null; }).ToList();
       Text = (request.Batch ? "Надіслати пачкою " : "Надіслати ") + recipient.To + " — "
         + (conn.WorkspaceName ?? "Компанія #" + conn.WorkspaceId);
       if (!request.Batch) send.Text = "Підписати й надіслати " + recipient.To;
@@ -265,9 +265,9 @@ namespace Talvenix.Agent {
       else if (request.Batch) {
         // The count includes documents that failed to load.
         sb.Append("Документи: ").Append(docs.Count).Append(" — ")
-          .Append(string.Join(", ", ok.Select(delegate(Doc1 d) { return d.Head.FormName() + " (" + (d.Head.Code ?? "—") + ")"; }).Distinct().ToArray()));
-        sb.Append("\r\nПеріод: ").Append(string.Join(", ", ok.Select(delegate(Doc1 d) { return d.Head.Period ?? "—"; }).Distinct().ToArray()));
-        Doc1 companyDoc = ok.FirstOrDefault(delegate(Doc1 d) { return d.Head.Tin == payerTin; });
+          .Append(string.Join(", ", ok.Select(delegate(Doc d) { return d.Head.FormName() + " (" + (d.Head.Code ?? "—") + ")"; }).Distinct().ToArray()));
+        sb.Append("\r\nПеріод: ").Append(string.Join(", ", ok.Select(delegate(Doc d) { return d.Head.Period ?? "—"; }).Distinct().ToArray()));
+        Doc companyDoc = ok.FirstOrDefault(delegate(Doc d) { return d.Head.Tin == payerTin; });
         sb.Append("\r\nПлатник у файлах: ").Append(companyDoc == null ? "—" : (companyDoc.Head.Name ?? "—"))
           .Append(", ЄДРПОУ/РНОКПП ").Append(payerTin ?? "—");
         sb.Append("\r\nКожен документ — окремим листом; паролі ключів — один раз на всю пачку.");
@@ -278,8 +278,8 @@ namespace Talvenix.Agent {
         sb.Append("\r\nПеріод: ").Append(head.Period ?? "—");
         sb.Append("\r\nПлатник у файлі: ").Append(head.Name ?? "—").Append(", ЄДРПОУ/РНОКПП ").Append(head.Tin ?? "—");
         // head is not null here, so ok has at least one element.
-        Doc1 d = ok[0];
-        sb.Append("\r\nФайли: ").Append(string.Join(", ", d.Files.Select(delegate(File1 f) { return f.Resp.FileName; }).ToArray()));
+        Doc d = ok[0];
+        sb.Append("\r\nФайли: ").Append(string.Join(", ", d.Files.Select(delegate(DocFile f) { return f.Resp.FileName; }).ToArray()));
         if (d.Files.Count > 1) sb.Append(" (кожен — окремим листом)");
       }
       sb.Append("\r\nЗ пошти: ").Append(mail != null ? mail.Address : "— не налаштовано —");
@@ -289,7 +289,7 @@ namespace Talvenix.Agent {
 
       // Suppresses the ItemCheck lock and the Ready calls while rows are added.
       filling = true;
-      foreach (Doc1 d in docs) {
+      foreach (Doc d in docs) {
         ListViewItem it = new ListViewItem(new[] { "", "", "", "", "" });
         it.Tag = d;
         d.Item = it;
@@ -323,7 +323,7 @@ namespace Talvenix.Agent {
         keysPanel.SetColumnSpan(remember, 2);
       }
 
-      Doc1 d1 = request.Batch ? null : docs[0]; // на поодинокому діалозі стани привертають увагу, у списку пачки — ні
+      Doc d1 = request.Batch ? null : docs[0]; // на поодинокому діалозі стани привертають увагу, у списку пачки — ні
       if (head == null) ShowStatus("Подачу скасовано: файл не отримано.", false);
       else if (d1 != null && d1.Locked) {
         // Unchecking and disabling every key leaves no chosen key, so Ready keeps the send button
@@ -338,7 +338,7 @@ namespace Talvenix.Agent {
       else if (request.Batch) {
         // This counts every unchecked row: failed, other payer, already sent or unchecked by the
         // user.
-        int skip = docs.Count(delegate(Doc1 d) { return !d.Item.Checked; });
+        int skip = docs.Count(delegate(Doc d) { return !d.Item.Checked; });
         ShowStatus("Перевірте позначені документи" + PassHint() + (skip > 0
           ? " Не позначено: " + skip + " (уже відправлені, з помилками чи іншого платника — стан у списку)." : ""), true);
       }
@@ -348,7 +348,7 @@ namespace Talvenix.Agent {
         // Only repeat states warn. A rejected document can be sent again without a warning.
         if (d1.Resp.State != null && Repeat.Contains(d1.Resp.State) && StateNames.TryGetValue(d1.Resp.State, out state))
           w.Append(" Увага: документ ").Append(state).Append(".");
-        int problems = d1.Files.Sum(delegate(File1 f) { return f.Resp.Problems; });
+        int problems = d1.Files.Sum(delegate(DocFile f) { return f.Resp.Problems; });
         if (problems > 0) w.Append(" Увага: у файлі помилок за схемою: ").Append(problems).Append(" — так його не приймуть.");
         // The status is green only when there are no warnings.
         ShowStatus("Перевірте документ" + PassHint() + w, w.Length == 0);
@@ -361,17 +361,17 @@ namespace Talvenix.Agent {
     }
 
     // Подаються лише свої документи без помилок: чужий платник, помилка, надіслане — не підписуються.
-    List<Doc1> Selected() {
-      if (docs == null) return new List<Doc1>();
+    List<Doc> Selected() {
+      if (docs == null) return new List<Doc>();
       // Locked documents are excluded even if their box is checked.
-      return docs.Where(delegate(Doc1 d) { return !d.Locked && (!request.Batch || d.Item.Checked); }).ToList();
+      return docs.Where(delegate(Doc d) { return !d.Locked && (!request.Batch || d.Item.Checked); }).ToList();
     }
 
     void Ready() {
       // Keys of another payer are disabled, so they never count even if checked.
       List<KeyRow> on = rows.Where(delegate(KeyRow r) { return r.Box.Checked && r.Box.Enabled; }).ToList();
       MailSettings mail = store.GetMail(conn.Server, conn.WorkspaceId);
-      List<Doc1> sel = Selected();
+      List<Doc> sel = Selected();
       if (request.Batch) send.Text = "Підписати й надіслати (" + sel.Count + ")";
       // Sending needs at least one director or seal key. Every chosen key must be either already
       // open or have a password typed.
@@ -393,7 +393,7 @@ namespace Talvenix.Agent {
 
     // Підпис, шифрування й відправка йдуть у фоні, форма лишається живою. Кожен файл — окремим листом.
     void Send() {
-      List<Doc1> sel = Selected();
+      List<Doc> sel = Selected();
       MailSettings mail = store.GetMail(conn.Server, conn.WorkspaceId);
       List<Iit.RoleKey> chosen = rows.Where(delegate(KeyRow r) { return r.Box.Checked && r.Box.Enabled; })
         .Select(delegate(KeyRow r) { return new Iit.RoleKey { Role = r.Key.Role, Key = r.Key.Key,
@@ -403,7 +403,7 @@ namespace Talvenix.Agent {
       // background work starts.
       foreach (KeyRow r in rows) r.Pass.Text = "";
       Busy(true);
-      foreach (Doc1 d in sel) { d.Note = "чекає…"; Row(d); }
+      foreach (Doc d in sel) { d.Note = "чекає…"; Row(d); }
       ShowStatus("Зчитуємо ключі…", true);
       // Fields are copied to locals so the background thread works with the values as they were
       // when Send was pressed.
@@ -422,19 +422,19 @@ namespace Talvenix.Agent {
           Ui(delegate { ShowStatus("Підписуємо, шифруємо й надсилаємо…", true); });
           // One mail session serves the whole batch.
           using (Smtp.Session mailSession = Smtp.Session.Open(mail)) {
-            foreach (Doc1 d in sel) {
+            foreach (Doc d in sel) {
               // Each closure passed to Ui runs later, so each one captures its own document.
-              Doc1 doc = d;
+              Doc doc = d;
               Ui(delegate { doc.Note = "підписуємо й надсилаємо…"; Row(doc); });
               try {
-                foreach (File1 f in doc.Files) {
+                foreach (DocFile f in doc.Files) {
                   // The recipient is checked again for each file just before signing.
                   if (Recipient.For(f.Head.Code) != to) throw new KepException("sign", "Файл " + f.Resp.FileName + " — для іншого адресата", 0);
                   byte[] p7s = session.Protect(f.Resp.Data, f.Resp.FileName, f.Head.Tin, mail.Address, cert);
                   MailMessageData msg = new MailMessageData {
                     From = mail.Address, To = to.Address, Subject = f.Resp.FileName,
                     Text = "Звітність " + (f.Head.Name ?? "") + " (" + f.Head.Tin + "): " + f.Resp.FileName + ". Надіслано Talvenix Агентом." };
-                  msg.Attachments.Add(new System.Collections.Generic.KeyValuePair<string, byte[]>(f.Resp.FileName, p7s));
+                  msg.Attachments.Add(new KeyValuePair<string, byte[]>(f.Resp.FileName, p7s));
                   mailSession.Send(msg);
                 }
               } catch (Exception e) {
@@ -466,17 +466,17 @@ namespace Talvenix.Agent {
       }).ContinueWith(delegate(Task<int> t) { Ui(delegate { Finish(t, sel, mail, batch); }); });
     }
 
-    void Finish(Task<int> t, List<Doc1> sel, MailSettings mail, bool batch) {
-      List<Doc1> sent = sel.Where(delegate(Doc1 d) { return d.Sent; }).ToList();
+    void Finish(Task<int> t, List<Doc> sel, MailSettings mail, bool batch) {
+      List<Doc> sent = sel.Where(delegate(Doc d) { return d.Sent; }).ToList();
       // Only the transient progress notes are cleared. A failure note stays in the row.
-      foreach (Doc1 d in sel.Where(delegate(Doc1 x) { return !x.Sent; })) { // НЕ надіслані — зняти маркер «чекає/надсилаємо»
+      foreach (Doc d in sel.Where(delegate(Doc x) { return !x.Sent; })) { // НЕ надіслані — зняти маркер «чекає/надсилаємо»
         if (d.Note == "чекає…" || d.Note == "підписуємо й надсилаємо…") d.Note = null;
         Row(d);
       }
       filling = true;
       // Sent rows are locked, so filling is needed for unchecking them to go through. A repeated
       // send then covers only the rest.
-      foreach (Doc1 d in sent) if (batch) d.Item.Checked = false;
+      foreach (Doc d in sent) if (batch) d.Item.Checked = false;
       filling = false;
       // The callback runs if anything was sent, even when the batch then failed.
       if (sent.Count > 0 && changed != null) changed();
@@ -495,7 +495,7 @@ namespace Talvenix.Agent {
       cancel.Text = "Закрити";
       int logErrors = t.Result;
       ShowStatus("✓ Надіслано " + recipient.To + " з " + mail.Address + ": "
-        + (batch ? sent.Count + " док." : string.Join(", ", sent.SelectMany(delegate(Doc1 d) { return d.Files; }).Select(delegate(File1 f) { return f.Resp.FileName; }).ToArray())) + ".\n"
+        + (batch ? sent.Count + " док." : string.Join(", ", sent.SelectMany(delegate(Doc d) { return d.Files; }).Select(delegate(DocFile f) { return f.Resp.FileName; }).ToArray())) + ".\n"
         + (logErrors == 0 ? "У журналі відправлень — «Відправлено». Квитанції " + recipient.Of + " прийдуть на цю пошту."
           : "⚠ Журнал на сервері не оновлено для " + logErrors + " док. — причина у списку."), true);
     }
