@@ -24,9 +24,9 @@ namespace Talvenix.Agent {
         // flags.
         imap.ExamineInbox();
         string since = DateTime.Today.AddDays(-days).ToString("dd-MMM-yyyy", System.Globalization.CultureInfo.InvariantCulture);
-        var uids = new System.Collections.Generic.SortedSet<uint>();
-        foreach (string tag in Senders)
-          foreach (uint uid in imap.UidSearch("SINCE " + since + " FROM \"" + tag + "\""))
+        var uids = new SortedSet<uint>();
+        foreach (string sender in Senders)
+          foreach (uint uid in imap.UidSearch("SINCE " + since + " FROM \"" + sender + "\""))
             uids.Add(uid);
         // UIDs ascend with arrival, so reversing gives newest first; the set also merges UIDs
         // found under several senders.
@@ -48,7 +48,7 @@ namespace Talvenix.Agent {
           if (lt >= 0) from = from.Substring(lt + 1);
           // The sender must end the domain, followed by '>', whitespace, a quote, a comma or the
           // end, so a longer domain that merely starts with it does not match.
-          if (!Senders.Any(d => System.Text.RegularExpressions.Regex.IsMatch(from, "@(?:[\\w-]+\\.)*" + System.Text.RegularExpressions.Regex.Escape(d) + "(?=>|\\s|\"|,|$)")))
+          if (!Senders.Any(d => Regex.IsMatch(from, "@(?:[\\w-]+\\.)*" + Regex.Escape(d) + "(?=>|\\s|\"|,|$)")))
             mail.Attachments.Clear();
           results.Add(mail);
         }
@@ -62,7 +62,7 @@ namespace Talvenix.Agent {
       using (Imap imap = Imap.Login(m)) {
         imap.SelectInbox();
         string prefix = imap.UidValidity.ToString(System.Globalization.CultureInfo.InvariantCulture) + ":";
-        var uids = new System.Collections.Generic.List<uint>();
+        var uids = new List<uint>();
         foreach (string id in ids) {
           // Ids from another UidValidity are ignored and not counted in the result.
           if (!id.StartsWith(prefix, StringComparison.Ordinal)) continue;
@@ -81,9 +81,9 @@ namespace Talvenix.Agent {
       string raw = System.Text.Encoding.GetEncoding(1251).GetString(data);
       if (raw.IndexOf("<DECLAR", StringComparison.Ordinal) >= 0) {
         try {
-          var doc = new System.Xml.XmlDocument(); doc.XmlResolver = null;
-          using (var xr = System.Xml.XmlReader.Create(new System.IO.MemoryStream(data), new System.Xml.XmlReaderSettings {
-              DtdProcessing = System.Xml.DtdProcessing.Prohibit, XmlResolver = null })) doc.Load(xr);
+          var doc = new XmlDocument(); doc.XmlResolver = null;
+          using (var xr = XmlReader.Create(new System.IO.MemoryStream(data), new XmlReaderSettings {
+              DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null })) doc.Load(xr);
           var tin = doc.SelectSingleNode("/DECLAR/DECLARHEAD/TIN");
           if (tin != null && tin.InnerText.Trim().Length > 2) return tin.InnerText.Trim();
         } catch { /* fall through to file name */ }
@@ -99,9 +99,9 @@ namespace Talvenix.Agent {
     /// <summary>Buyer TIN on a declaration: HTINBUY, read only when C_DOC is J12.</summary>
     public static string BuyerTinOf(byte[] data) {
       try {
-        var doc = new System.Xml.XmlDocument(); doc.XmlResolver = null;
-        using (var xr = System.Xml.XmlReader.Create(new System.IO.MemoryStream(data), new System.Xml.XmlReaderSettings {
-            DtdProcessing = System.Xml.DtdProcessing.Prohibit, XmlResolver = null })) doc.Load(xr);
+        var doc = new XmlDocument(); doc.XmlResolver = null;
+        using (var xr = XmlReader.Create(new System.IO.MemoryStream(data), new XmlReaderSettings {
+            DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null })) doc.Load(xr);
         var cdoc = doc.SelectSingleNode("/DECLAR/DECLARHEAD/C_DOC");
         if (cdoc == null || cdoc.InnerText.Trim() != "J12") return null;
         var htin = doc.SelectSingleNode("/DECLAR/DECLARBODY/HTINBUY");
@@ -131,20 +131,20 @@ namespace Talvenix.Agent {
               // The total uses declared lengths; once it is exceeded, no later entries are read.
               total += entry.Length; if (total > MaxInnerTotal) break;
               using (var es = entry.Open()) using (var ms = new System.IO.MemoryStream()) {
-                byte[] eb = new byte[81920]; int er; long emade = 0;
-                while ((er = es.Read(eb, 0, eb.Length)) > 0) { emade += er; if (emade > MaxInner) break; ms.Write(eb, 0, er); }
+                byte[] eb = new byte[81920]; int er; long got = 0;
+                while ((er = es.Read(eb, 0, eb.Length)) > 0) { got += er; if (got > MaxInner) break; ms.Write(eb, 0, er); }
                 // An entry that runs past MaxInner is dropped whole, never kept truncated.
-                if (emade > MaxInner) continue;
-                byte[] ex = Embedded(ms.ToArray());
-                if (ex != null) result.Add(ex);
+                if (got > MaxInner) continue;
+                byte[] xml = Embedded(ms.ToArray());
+                if (xml != null) result.Add(xml);
               }
             }
           }
         } catch (System.IO.InvalidDataException) { /* not a zip after all; fall through */ }
         return result;
       }
-      byte[] e2 = Embedded(data);
-      if (e2 != null) result.Add(e2);
+      byte[] embedded = Embedded(data);
+      if (embedded != null) result.Add(embedded);
       return result;
     }
 
