@@ -58,17 +58,17 @@ namespace Talvenix.Agent
         {
             // Document type definitions are refused, external resources are not resolved, and
             // input is capped at 52428800 characters (50 MiB). Malformed XML throws from Load.
-            var s = new System.Xml.XmlReaderSettings
+            var s = new XmlReaderSettings
             {
-                DtdProcessing = System.Xml.DtdProcessing.Prohibit,
+                DtdProcessing = DtdProcessing.Prohibit,
                 XmlResolver = null,
                 MaxCharactersInDocument = 52428800
             };
-            var doc = new System.Xml.XmlDocument
+            var doc = new XmlDocument
             {
                 XmlResolver = null
             };
-            using (var reader = System.Xml.XmlReader.Create(new MemoryStream(xml), s))
+            using (var reader = XmlReader.Create(new MemoryStream(xml), s))
                 doc.Load(reader);
 
             Func<string, string> hd = (tag) =>
@@ -84,13 +84,13 @@ namespace Talvenix.Agent
 
             var h = new ReportHead { FileName = fileName };
             h.Tin = hd("TIN");
-            var c1 = hd("C_DOC");
-            var c2 = hd("C_DOC_SUB");
-            var c3 = hd("C_DOC_VER");
+            var cDoc = hd("C_DOC");
+            var cDocSub = hd("C_DOC_SUB");
+            var cDocVer = hd("C_DOC_VER");
             // Code stays null unless all three parts exist. A one-digit version is padded, e.g.
             // "J12" + "010" + "1" → "J1201001".
-            if (c1 != null && c2 != null && c3 != null)
-                h.Code = c1 + c2 + (c3.Length == 1 ? "0" + c3 : c3);
+            if (cDoc != null && cDocSub != null && cDocVer != null)
+                h.Code = cDoc + cDocSub + (cDocVer.Length == 1 ? "0" + cDocVer : cDocVer);
             // Nz makes empty elements count as missing, so the next source is tried.
             h.Name = Nz(bd("HNAME")) ?? Nz(bd("HNAMESEL")) ?? Nz(bd("FIRM_NAME"));
             h.Number = Nz(bd("HNUM")) ?? Nz(hd("C_DOC_CNT"));
@@ -100,7 +100,7 @@ namespace Talvenix.Agent
             decimal total;
             // The sum is read with a dot decimal point, e.g. "12345.6" → "12 345,60". Unparseable
             // text leaves Sum null.
-            if (sum != null && decimal.TryParse(sum, System.Globalization.NumberStyles.Number,
+            if (sum != null && decimal.TryParse(sum, NumberStyles.Number,
                     CultureInfo.InvariantCulture, out total))
                 h.Sum = total.ToString("#,0.00", SumFormat);
 
