@@ -286,7 +286,7 @@ namespace Talvenix.Agent
                                 ok ? (Json.Str(item, "label") ?? "документ") : "—",
                                 ok
                                     ? Json.Str(item, "status")
-                                        + (((Json.List(item, "fields")).Any() || Json.Strings(item, "fields").Any())
+                                        + ((Json.List(item, "fields").Any() || Json.Strings(item, "fields").Any())
                                             ? ", документ оновлено" : "")
                                         + (Json.Str(item, "vytiah") != null
                                             ? ", у витягу документів: " + Json.Long(item, "vytiah") : "")
