@@ -323,13 +323,13 @@ namespace Talvenix.Agent {
         keysPanel.SetColumnSpan(remember, 2);
       }
 
-      Doc d1 = request.Batch ? null : docs[0]; // на поодинокому діалозі стани привертають увагу, у списку пачки — ні
+      Doc single = request.Batch ? null : docs[0]; // на поодинокому діалозі стани привертають увагу, у списку пачки — ні
       if (head == null) ShowStatus("Подачу скасовано: файл не отримано.", false);
-      else if (d1 != null && d1.Locked) {
+      else if (single != null && single.Locked) {
         // Unchecking and disabling every key leaves no chosen key, so Ready keeps the send button
         // off.
         foreach (KeyRow r in rows) { r.Box.Enabled = false; r.Box.Checked = false; r.Pass.Enabled = false; }
-        ShowStatus("Звіт не підписано: " + (d1.Alien ?? d1.Error) + ".", false);
+        ShowStatus("Звіт не підписано: " + (single.Alien ?? single.Error) + ".", false);
       }
       else if (mail == null || string.IsNullOrEmpty(mail.Password)) ShowStatus("Спершу налаштуйте пошту для звітності цієї компанії (меню агента).", false);
       else if (rows.Count == 0) ShowStatus("Спершу додайте ключі КЕП цієї компанії (меню агента).", false);
@@ -346,9 +346,9 @@ namespace Talvenix.Agent {
         System.Text.StringBuilder w = new System.Text.StringBuilder();
         string state;
         // Only repeat states warn. A rejected document can be sent again without a warning.
-        if (d1.Resp.State != null && Repeat.Contains(d1.Resp.State) && StateNames.TryGetValue(d1.Resp.State, out state))
+        if (single.Resp.State != null && Repeat.Contains(single.Resp.State) && StateNames.TryGetValue(single.Resp.State, out state))
           w.Append(" Увага: документ ").Append(state).Append(".");
-        int problems = d1.Files.Sum(delegate(DocFile f) { return f.Resp.Problems; });
+        int problems = single.Files.Sum(delegate(DocFile f) { return f.Resp.Problems; });
         if (problems > 0) w.Append(" Увага: у файлі помилок за схемою: ").Append(problems).Append(" — так його не приймуть.");
         // The status is green only when there are no warnings.
         ShowStatus("Перевірте документ" + PassHint() + w, w.Length == 0);
